@@ -164,8 +164,7 @@ public class Launcher
         psi.Arguments = "--app=" + url + " --start-fullscreen --window-size=1280,860 --user-data-dir=\"" + profile + "\" --no-first-run --no-default-browser-check --disable-extensions";
         psi.UseShellExecute = false;
         psi.WorkingDirectory = Path.GetDirectoryName(browser);
-        Process p = Process.Start(psi);
-        return p;
+        return Process.Start(psi);
     }
 
     static void WaitForGameWindow(Process browserProcess)
@@ -452,8 +451,7 @@ public class Launcher
                 StringBuilder outj = new StringBuilder();
                 lock (roomLock)
                 {
-                    int cur = r.Seq;
-                    outj.Append("{\"cursor\":").Append(cur).Append(",\"messages\":[");
+                    outj.Append("{\"cursor\":").Append(r.Seq).Append(",\"messages\":[");
                     bool first = true;
                     foreach (DuelMessage m in r.Messages)
                     {
@@ -636,9 +634,9 @@ public class Launcher
         try
         {
             object v = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + key, "", null);
-            if (v is string && ((string)v).Length > 0)
+            string s = v as string;
+            if (s != null && s.Length > 0)
             {
-                string s = (string)v;
                 if (s.StartsWith("\""))
                 {
                     int end = s.IndexOf('"', 1);
