@@ -448,23 +448,23 @@ public class Launcher
                 // Buffer the response outside the mutex: using the client's socket
                 // while holding the room-global lock could stall every other battle for seconds.
                 bool any = false;
-                StringBuilder outj = new StringBuilder();
+                StringBuilder response = new StringBuilder();
                 lock (roomLock)
                 {
-                    outj.Append("{\"cursor\":").Append(r.Seq).Append(",\"messages\":[");
+                    response.Append("{\"cursor\":").Append(r.Seq).Append(",\"messages\":[");
                     bool first = true;
                     foreach (DuelMessage m in r.Messages)
                     {
                         if (m.Seq <= since) continue;
                         if (m.Slot == slot) continue;
-                        if (!first) outj.Append(',');
+                        if (!first) response.Append(',');
                         first = false;
                         any = true;
-                        outj.Append("{\"seq\":").Append(m.Seq).Append(",\"slot\":").Append(m.Slot).Append(",\"body\":").Append(m.Body).Append('}');
+                        response.Append("{\"seq\":").Append(m.Seq).Append(",\"slot\":").Append(m.Slot).Append(",\"body\":").Append(m.Body).Append('}');
                     }
-                    outj.Append("]}");
+                    response.Append("]}");
                 }
-                if (any || DateTime.Now >= until) { Json(stream, method, 200, outj.ToString()); return; }
+                if (any || DateTime.Now >= until) { Json(stream, method, 200, response.ToString()); return; }
                 Thread.Sleep(200);
             }
         }
