@@ -635,7 +635,7 @@ public class Launcher
         {
             object v = Microsoft.Win32.Registry.GetValue(@"HKEY_LOCAL_MACHINE\" + key, "", null);
             string s = v as string;
-            if (s != null && s.Length > 0)
+            if (!string.IsNullOrEmpty(s))
             {
                 if (s.StartsWith("\""))
                 {
